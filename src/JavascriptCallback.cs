@@ -119,7 +119,7 @@ namespace samp_online.components.classes
                                    return;
                                 }
                                 Chromium.GetBrowser().ExecuteScriptAsync("post_progress_state('preparation')");
-                                dynamic GameData = await DownloadActivity.GetParsedJSON(Client, new Uri("http://203.0.113.10/gamefiles.json"));
+                                dynamic GameData = await DownloadActivity.GetParsedJSON(Client, new Uri(System.Configuration.ConfigurationManager.AppSettings["GameFiles"]));
                                 var AppPath = AppDomain.CurrentDomain.BaseDirectory;
                                 var ClientPath = Path.Combine(AppPath, "GTASA");
                                 long GameSize = (long)GameData["GAMESIZE"];
