@@ -32,7 +32,7 @@ namespace samp_online.components.classes.Tests
 
         private void Send(params string[] Values)
         {
-            Callback._RemoteActivity(Values.Select((Value, Index) => new { Value, Index }).ToDictionary(v => v.Index.ToString(), v => (object)v.Value));
+            Callback._RemoteActivity(Enumerable.Range(0, Values.Length).ToDictionary(i => i.ToString(), i => (object)Values[i]));
         }
 
         private string[] States()
