@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using System.Net.Http;
 using System.Net.Http.Headers;
+using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
 using CefSharp;
@@ -64,11 +65,12 @@ namespace samp_online.components.classes
                     {
                         // write game client data to the registry
                         var RootKey = Registry.CurrentUser.OpenSubKey("SOFTWARE", true);
-                        RootKey.CreateSubKey("SampMobile");
+                        RootKey.CreateSubKey("SampMobile").Close();
                         var SubKey = RootKey.OpenSubKey("SampMobile", true);
                         SubKey.SetValue("NAME", ReceivedVariables[1], RegistryValueKind.String);
                         SubKey.SetValue("PATH", ReceivedVariables[2], RegistryValueKind.String);
                         SubKey.Close();
+                        RootKey.Close();
                         break;
                     }
                 case "collapse":
@@ -88,11 +90,12 @@ namespace samp_online.components.classes
                         // set the values in the registry and direct connect
                         var gta_sa = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "GTASA");
                         var RootKey = Registry.CurrentUser.OpenSubKey("SOFTWARE", true);
-                        RootKey.CreateSubKey("SAMP");
+                        RootKey.CreateSubKey("SAMP").Close();
                         var SubKey = RootKey.OpenSubKey("SAMP", true);
                         SubKey.SetValue("gta_sa_exe", Path.Combine(gta_sa, "gta_sa.exe"), RegistryValueKind.String);
                         SubKey.SetValue("PlayerName", ReceivedVariables[2], RegistryValueKind.String);
                         SubKey.Close();
+                        RootKey.Close();
                         Process.Start(new ProcessStartInfo
                         {
                             FileName = Path.Combine(gta_sa, "samp.exe"),
@@ -140,7 +143,7 @@ namespace samp_online.components.classes
                                     var ProgressEventDelay = DateTime.Now;
                                     Progress.ProgressChanged += (s, e) =>
                                     {
-                                        BytesRead += e;
+                                        Interlocked.Add(ref BytesRead, e);
                                         if (ProgressEventDelay < DateTime.Now)
                                         {
                                             Chromium.GetBrowser().ExecuteScriptAsync(String.Format("post_progress('{0}', '{1}', '{2}')",
@@ -180,7 +183,12 @@ namespace samp_online.components.classes
                                 }
                                 Chromium.GetBrowser().ExecuteScriptAsync("post_progress_state('end')");
                             }
-                        );
+                        ).ContinueWith(Download =>
+                        {
+                            // release the client, and tell the page when the download failed
+                            Client.Dispose();
+                            if (Download.Exception != null) Chromium.GetBrowser().ExecuteScriptAsync("post_progress_state('error')");
+                        });
                         break;
                     }
             }

@@ -133,11 +133,20 @@ namespace samp_online.components.classes.Tests
         }
 
         [Fact]
-        public void DownloadWithoutServerSendsNoInternet()
+        public void DownloadFailuresReachThePage()
         {
             Send("download");
             WaitFor("no-internet");
             Assert.Equal(new[] { "no-internet" }, States());
+
+            // a list that can't be read ends in the error state
+            Page.GetStringBuilder().Clear();
+            using (Serve("not json", new byte[0]))
+            {
+                Send("download");
+                WaitFor("error");
+            }
+            Assert.Equal(new[] { "preparation", "error" }, States());
         }
     }
 }
