@@ -132,11 +132,11 @@ namespace samp_online.components.classes
                                 foreach (var GameFile in WarmStart ? GameData["FILES"]: GameData["ARCHIVE"])
                                 {
                                     if (!WarmStart) GameSize = (long)GameFile["SIZE"];
-                                    string Path = System.IO.Path.Combine(ClientPath, GameFile["DIRECTORY"]);
-                                    string File = System.IO.Path.Combine(Path, GameFile["NAME"]);
-                                    if (!Directory.Exists(Path))
+                                    string FileDirectory = Path.Combine(ClientPath, GameFile["DIRECTORY"]);
+                                    string FilePath = Path.Combine(FileDirectory, GameFile["NAME"]);
+                                    if (!Directory.Exists(FileDirectory))
                                     {
-                                        Directory.CreateDirectory(Path);
+                                        Directory.CreateDirectory(FileDirectory);
                                     }
 
                                     var Progress = new Progress<long>();
@@ -152,7 +152,7 @@ namespace samp_online.components.classes
                                         }
                                     };
 
-                                    var FileInfo = new FileInfo(File);
+                                    var FileInfo = new FileInfo(FilePath);
                                     if (FileInfo.Exists)
                                     {
                                         if (FileInfo.Length == GameFile["SIZE"])
@@ -162,24 +162,24 @@ namespace samp_online.components.classes
                                                 ((IProgress<long>)Progress).Report(FileInfo.Length);
                                                 continue;
                                             }
-                                            else if (GameFile["HASH"] == DownloadActivity.GetFileMD5Hash(Client, File))
+                                            else if (GameFile["HASH"] == DownloadActivity.GetFileMD5Hash(Client, FilePath))
                                             {
                                                 ((IProgress<long>)Progress).Report(FileInfo.Length);
                                                 continue;
                                             }
                                         }
                                     }
-                                    await DownloadActivity.DownloadTaskAsync(Client, (string)GameFile["ADDRESS"], new FileStream(File, FileMode.Create, FileAccess.Write, FileShare.None), Progress);
+                                    await DownloadActivity.DownloadTaskAsync(Client, (string)GameFile["ADDRESS"], new FileStream(FilePath, FileMode.Create, FileAccess.Write, FileShare.None), Progress);
                                 }
 
-                                if (!WarmStart && File.Exists(System.IO.Path.Combine(ClientPath, "build.7z")))
+                                if (!WarmStart && File.Exists(Path.Combine(ClientPath, "build.7z")))
                                 {
                                     Chromium.GetBrowser().ExecuteScriptAsync("post_progress_state('zip')");
-                                    using (var arch = new ArchiveFile(System.IO.Path.Combine(ClientPath, "build.7z")))
+                                    using (var arch = new ArchiveFile(Path.Combine(ClientPath, "build.7z")))
                                     {
                                         arch.Extract(ClientPath, false);
                                     }
-                                    File.Delete(System.IO.Path.Combine(ClientPath, "build.7z"));
+                                    File.Delete(Path.Combine(ClientPath, "build.7z"));
                                 }
                                 Chromium.GetBrowser().ExecuteScriptAsync("post_progress_state('end')");
                             }
